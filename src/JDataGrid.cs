@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Globalization;
 
-using JDIALib;
 
 namespace J.Net
 {

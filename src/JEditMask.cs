@@ -19,7 +19,7 @@ internal class JEditMask: Child {
       public JEditMask(string n, string s, JForm f, Pane p)
           : base(n, s, f, p)
       {
-        type = type;
+        type = "editmask";
 
         MaskedTextBox e = new MaskedTextBox();
         if(RenvoRioApp.theApp.theWd.fontdef!=null)

@@ -186,6 +186,12 @@ namespace J.Net {
                     RenvoRioApp.theApp.theWd.evtform = null;
                 }
 
+                // the session window going ends the program, as closing Tedit does
+                if (this == RenvoRioApp.theApp._ijx) {
+                    RenvoRioApp.theApp._ijx = null;
+                    RenvoRioApp.theApp.ExitThread();
+                }
+
                 RenvoRioApp.theApp.theWd.Forms.Remove(this);
 
                 if (needgc) {
@@ -240,10 +246,12 @@ namespace J.Net {
 
         public void addtbar(string p) {
             tbar = new JToolBar("tbar", p, this, null);
+            addchild(tbar);
         }
 
         public void addsbar(string p) {
             sbar = new JStatusBar("sbar", p, this, null);
+            addchild(sbar);
         }
 
         public Pane addpane(int n) {
@@ -466,7 +474,7 @@ namespace J.Net {
 
             // Escape is swallowed. With escclose and closeok the form closes at once. With
             // escclose alone the interpreter gets "close", and otherwise it gets "cancel".
-            if (k == Keys.Escape && !session) {
+            if (k == Keys.Escape && session) {
                 e.Handled = true;
                 e.SuppressKeyPress = true;
                 if (closed) {

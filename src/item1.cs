@@ -31,3 +31,10 @@ internal enum REGCLS : uint
 
   SURROGATE       = 8
 }
+
+[StructLayout (LayoutKind.Sequential)]
+internal struct POINT
+{
+  public int          x;
+  public int          y;
+}

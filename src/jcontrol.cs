@@ -570,7 +570,7 @@ class JProgressBar : Child
  {
   type="progressbar";
   string [] a=Cmd.qsplit(s);
-  if(RenvoRioApp.theApp.theWd.invalidopt(n,a,""))return;
+  if(RenvoRioApp.theApp.theWd.invalidopt(n,a,"v"))return;
   childStyle(a);
   int k=0;
   ProgressBar w;
@@ -654,7 +654,7 @@ class JProgressBar : Child
   }
   if(socket=="max")
    w.Maximum=Math.Max(w.Minimum,Util.c_strtoi(val[0]));
-  else if(socket=="mix")
+  else if(socket=="min")
    w.Minimum=Math.Min(w.Maximum,Util.c_strtoi(val[0]));
   else if(socket=="pos" || socket=="value")
    w.Value=Math.Min(w.Maximum,Math.Max(w.Minimum,Util.c_strtoi(v)));
