@@ -725,9 +725,9 @@ namespace J.Net {
             }
 
             SuspendLayout();
-            // The form font always gets the new size. Child font failures are ignored, and
+            // The form font always gets the new size, after the children's, so a child that
+            // inherits the form font is scaled once. Child font failures are ignored, and
             // richedit types keep their own fonts.
-            Font = new Font(Font.FontFamily, Font.Size * a / 100.0f);
             foreach (Child c in children) {
                 if (c.widget != null && c.type != "richedit"  && c.type != "richeditm") {
                     try {
@@ -736,6 +736,7 @@ namespace J.Net {
                     }
                 }
             }
+            Font = new Font(Font.FontFamily, Font.Size * a / 100.0f);
             ResumeLayout(false);
         }
 

@@ -13,6 +13,7 @@ namespace J.Net
 		public VerticalProgressBar()
 		{
 			SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+			Size = new Size(Height, Width);
 		}
 
 		protected override void OnPaint(PaintEventArgs e)

@@ -70,7 +70,15 @@ namespace J.Net.Tests
 		/// <summary>Runs wd commands (a J string: ' doubled) as the session would, and returns the output.</summary>
 		public string W(string cmds)
 		{
-			return Do("wd '" + cmds.Replace("'", "''") + "'");
+			string r = Do("wd '" + cmds.Replace("'", "''") + "'");
+			// let the window system's activation of the shown or remaining form come in now, as
+			// it makes that form current
+			if (cmds.Contains("pshow") || cmds.Contains("pclose"))
+				for (int i = 0; i < 3; i++) {
+					Thread.Sleep(20);
+					Ui(() => Application.DoEvents());
+				}
+			return r;
 		}
 
 		/// <summary>Runs a script written to a temporary file.</summary>
