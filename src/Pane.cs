@@ -29,6 +29,7 @@ namespace J.Net
 			this.n = n;
 			pform = f;
 			f.Resize += (s, e) => fit();
+			f.Layout += (s, e) => fit();
 		}
 
 		protected override void OnParentChanged(EventArgs e)
@@ -49,6 +50,7 @@ namespace J.Net
 		private void fit()
 		{
 			if (Parent != pform) return;
+			if (pform.tbar != null && pform.tbar.widget != null) Top = pform.tbar.widget.Height;
 			int sh = pform.sbar != null && pform.sbar.widget != null ? pform.sbar.widget.Height : 0;
 			Size = new Size(pform.ClientSize.Width, Math.Max(0, pform.ClientSize.Height - Top - sh));
 		}
