@@ -278,11 +278,11 @@ namespace J.Net
             // in a broadcast are swallowed and the call still returns 0.
             if (sk==0)  // broadcast
             {
-                foreach (KeyValuePair<int, JWebService> p in svr_sockets) 
+                foreach (WebSocketSessionManager m in svr_sockets.Values.Select(x => x.mSessions).Distinct())
                 {
                     try
                     {
-                        p.Value.mSessions.Broadcast(msg);
+                        m.Broadcast(msg);
                     }
                     catch (Exception)
                     {}
@@ -342,11 +342,11 @@ namespace J.Net
         {
             if (sk==0)  // broadcast
             {
-                foreach (KeyValuePair<int, JWebService> p in svr_sockets) 
+                foreach (WebSocketSessionManager m in svr_sockets.Values.Select(x => x.mSessions).Distinct())
                 {
                     try
                     {
-                        p.Value.mSessions.Broadcast(msg);
+                        m.Broadcast(msg);
                     }
                     catch (Exception)
                     {}
@@ -518,8 +518,7 @@ namespace J.Net
         /// </summary>
         public void OnOpenSvr(Object sender)
         {
-            Interlocked.Increment(ref nextno);
-            svr_sockets.Add(nextno, (JWebService)sender);
+            svr_sockets.Add(Interlocked.Increment(ref nextno), (JWebService)sender);
             sysbinary = false;
             sysdata = "";
             signalevent(sender,"open",false);

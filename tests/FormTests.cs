@@ -90,6 +90,8 @@ namespace J.Net.Tests
 			Assert.Equal("0 0\n", a.W("getp minwh"));
 			Assert.Matches(@"^\d+ \d+ \d+ \d+\n$", a.W("getp xywh"));
 			Assert.Contains("sysmodifiers", a.W("getp property"));
+			Assert.Contains("syslocalep base\n", a.W("getp state"));
+			Assert.StartsWith("e 0\ne_select 0 ", a.W("get e state"));
 			a.W("setp cursor 32514");
 			Assert.Equal(Cursors.WaitCursor, a.Ui(() => a.Form("fs").Cursor));
 			Assert.Contains("set cursor invalid argument", a.W("setp cursor 1"));
