@@ -5,13 +5,17 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 // OpenGL ES through EGL (libEGL) on the X window that Mono's X11 driver made for the control.
+// glViewport comes through eglGetProcAddress: libGLESv2 is not among the packages the project
+// installs (libegl1 and libegl-mesa0 do not pull it in).
 [System.ComponentModel.DesignerCategory("Code")]
 class EglOpenGL
 {
- const string EGL="libEGL.so.1",ES="libGLESv2.so.2";
+ const string EGL="libEGL.so.1";
  const int EGL_NONE=0x3038;
  IntPtr dpy,surf,ctx;
  bool first;
+ delegate void Viewport(int x,int y,int w,int h);
+ Viewport glViewport;
  [DllImport(EGL)] static extern IntPtr eglGetDisplay(IntPtr d);
  [DllImport(EGL)] static extern bool eglInitialize(IntPtr d,out int major,out int minor);
  [DllImport(EGL)] static extern bool eglBindAPI(int api);
@@ -26,7 +30,7 @@ class EglOpenGL
  [DllImport(EGL)] static extern bool eglDestroyContext(IntPtr d,IntPtr c);
  [DllImport(EGL)] static extern bool eglWaitGL();
  [DllImport(EGL)] static extern bool eglWaitNative(int engine);
- [DllImport(ES)] static extern void glViewport(int x,int y,int w,int h);
+ [DllImport(EGL)] static extern IntPtr eglGetProcAddress(string name);
 
  // False when the context cannot be made, or the library is missing.
  public bool Create(Control c,int[] version)
@@ -53,7 +57,9 @@ class EglOpenGL
   // EGL_CONTEXT_CLIENT_VERSION, EGL_CONTEXT_MINOR_VERSION (EGL 1.5); without the minor when refused.
   ctx=eglCreateContext(dpy,cfg,IntPtr.Zero,new int[]{0x3098,version[0],0x30FB,version[1],EGL_NONE});
   if(ctx==IntPtr.Zero)ctx=eglCreateContext(dpy,cfg,IntPtr.Zero,new int[]{0x3098,version[0],EGL_NONE});
-  if(ctx!=IntPtr.Zero&&eglMakeCurrent(dpy,surf,surf,ctx))return first=true;
+  IntPtr vp=eglGetProcAddress("glViewport");
+  if(vp!=IntPtr.Zero)glViewport=(Viewport)Marshal.GetDelegateForFunctionPointer(vp,typeof(Viewport));
+  if(ctx!=IntPtr.Zero&&glViewport!=null&&eglMakeCurrent(dpy,surf,surf,ctx))return first=true;
   Dispose();
   return false;
  }

@@ -41,7 +41,7 @@ namespace J.Net.Tests
 		{
 			Assert.Equal("'abc'\nabc\n   ", Type("'abc'"));
 			Assert.Equal("echo 'x'\nx\n   ", Type("echo 'x'"));
-			Assert.Matches(@"^wd 'qform'\n\d+ \d+ \d+ \d+\n   $", Type("wd 'qform'"));
+			Assert.Matches(@"^wd 'psel ijx;qform'\n\d+ \d+ \d+ \d+\n   $", Type("wd 'psel ijx;qform'"));
 		}
 
 		[Fact]
@@ -115,6 +115,15 @@ namespace J.Net.Tests
 		public void ExitSentenceEndsProgramWithItsCode()
 		{
 			Assert.Equal(3, Run("-jprofile", Ijs("exit3.ijs", "2!:55 ]3\n")));
+		}
+
+		[Theory]
+		[InlineData("-regserver")]
+		[InlineData("-unregserver")]
+		[InlineData("-Embedding")]
+		public void ComSwitchesAreIgnoredOffWindows(string flag)
+		{
+			Assert.Equal(3, Run(flag, "-jprofile", Ijs("exit3.ijs", "2!:55 ]3\n")));
 		}
 
 		[Fact]
