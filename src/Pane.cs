@@ -15,7 +15,6 @@ namespace J.Net
 	{
 		public int buttongroup = -1;           // radio button group of the current run, -1 none
 		public string lasttype = "";           // type of the child made last
-		private int n;
 		private JForm pform;
 		private List<Layout> open = new List<Layout>();     // open layouts, innermost last
 		private List<Layout> done = new List<Layout>();     // closed top layouts not yet laid out
@@ -26,7 +25,6 @@ namespace J.Net
 
 		public Pane(int n, JForm f)
 		{
-			this.n = n;
 			pform = f;
 			f.Resize += (s, e) => fit();
 			f.Layout += (s, e) => fit();
