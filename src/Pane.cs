@@ -106,10 +106,7 @@ namespace J.Net
 				if (l == null) Controls.Add(c.widget);
 				else l.addWidget(c.widget);
 			}
-			if (pform.shown) {
-				fini();
-				pform.autosize();
-			}
+			if (pform.shown) pform.autosize();    // autosize lays out the panes (fini)
 			return c;
 		}
 
