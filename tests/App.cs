@@ -102,6 +102,14 @@ namespace J.Net.Tests
 		internal JForm Form(string id) => Ui(() => wd.Forms.Find(f => f.id == id));
 		internal Child Child(string form, string id) => Ui(() => Form(form).id2child(id));
 
+		/// <summary>A w by h PNG made for the run; returns its path.</summary>
+		public static string Png(string name, int w, int h)
+		{
+			string f = Path.Combine(Path.GetTempPath(), name);
+			using (var bm = new System.Drawing.Bitmap(w, h)) bm.Save(f, System.Drawing.Imaging.ImageFormat.Png);
+			return f;
+		}
+
 		/// <summary>Calls a private handler of a control, as its event would.</summary>
 		public static void Raise(object target, string method, params object[] args)
 		{

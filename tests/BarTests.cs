@@ -16,13 +16,6 @@ namespace J.Net.Tests
 		readonly App a;
 		public BarTests(App a) { this.a = a; }
 
-		static string Strip()
-		{
-			string f = Path.Combine(Path.GetTempPath(), "renvorio_strip.png");
-			using (var bm = new Bitmap(48, 16)) bm.Save(f, System.Drawing.Imaging.ImageFormat.Png);
-			return f;
-		}
-
 		[Fact]
 		public void MenusBuildAndClickAsButtonEvents()
 		{
@@ -45,7 +38,7 @@ namespace J.Net.Tests
 		public void ToolbarButtonsClickAndEnable()
 		{
 			a.Do("tb_default=: 3 : 'echo sysevent,'' '',syschild'");
-			a.W("pc tb;tbar \"" + Strip() + "\";set tbar add b1 0 0 \"first\";set tbar addsep;set tbar add b2 0 2 \"third\";pshow");
+			a.W("pc tb;tbar \"" + App.Png("renvorio_strip.png", 48, 16) + "\";set tbar add b1 0 0 \"first\";set tbar addsep;set tbar add b2 0 2 \"third\";pshow");
 			JToolBar t = (JToolBar)a.Child("tb", "tbar");
 			ToolBar w = (ToolBar)t.widget;
 			Assert.Equal(3, a.Ui(() => w.ImageList.Images.Count));
@@ -74,7 +67,7 @@ namespace J.Net.Tests
 		[Fact]
 		public void BarsFrameThePaneAndWidenWithTheForm()
 		{
-			a.W("pc bb;tbar \"" + Strip() + "\";sbar;cc e editijs rightmove bottommove;pshow");
+			a.W("pc bb;tbar \"" + App.Png("renvorio_strip.png", 48, 16) + "\";sbar;cc e editijs rightmove bottommove;pshow");
 			JForm f = a.Form("bb");
 			Child e = a.Child("bb", "e");
 			Assert.Equal(a.Ui(() => f.tbar.widget.Height), a.Ui(() => f.pane.Top));

@@ -92,8 +92,7 @@ namespace J.Net.Tests
 		[Fact]
 		public void ImageLoadsInEachSizeMode()
 		{
-			string png = Path.Combine(Path.GetTempPath(), "renvorio.png");
-			using (var bm = new Bitmap(30, 20)) bm.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+			string png = App.Png("renvorio.png", 30, 20);
 			Make("cg", "cc i1 image autosize;cc i2 image center;cc i3 image stretch;cc i4 image zoom");
 			a.W("set i1 image \"" + png + "\"");
 			PictureBox p = (PictureBox)a.Child("cg", "i1").widget;
@@ -116,8 +115,7 @@ namespace J.Net.Tests
 		[Fact]
 		public void GroupboxAndStaticboxCaptions()
 		{
-			string png = Path.Combine(Path.GetTempPath(), "renvorio.png");
-			using (var bm = new Bitmap(8, 8)) bm.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+			string png = App.Png("renvorio.png", 8, 8);
 			Make("cb", "cc g groupbox;cc s staticbox");
 			a.W("set g caption \"Group one\";set g icon \"" + png + "\";set s text Box");
 			Assert.Equal("Group one\n", a.W("get g caption"));
