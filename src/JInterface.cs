@@ -230,7 +230,7 @@ namespace J.Net
 				// Counts JDo calls in progress, which may nest. Both the normal path and the
 				// access-violation path decrement it.
 				callDepth++;
-        r = JDo(_jt, Encoding.UTF8.GetBytes(sentence));
+        r = JDo(_jt, Encoding.UTF8.GetBytes(sentence + "\0"));
         callDepth--;
         return r;
       }

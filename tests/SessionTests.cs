@@ -114,7 +114,10 @@ namespace J.Net.Tests
 		[Fact]
 		public void ExitSentenceEndsProgramWithItsCode()
 		{
-			Assert.Equal(3, Run("-jprofile", Ijs("exit3.ijs", "2!:55 ]3\n")));
+			// the start sentence holds the script's name; one of these lengths fills whole words,
+			// which the engine reads only up to a NUL
+			for (int n = 1; n <= 8; n++)
+				Assert.Equal(3, Run("-jprofile", Ijs(new string('x', n) + ".ijs", "2!:55 ]3\n")));
 		}
 
 		[Theory]
