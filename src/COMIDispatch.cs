@@ -279,6 +279,7 @@ namespace J.Net
 				string helpFileName;
 				pTypeInfo.GetDocumentation(funcDesc.memid, out strName, out strDoc, out context, out helpFileName);
 
+				retVal[i].m_memid = funcDesc.memid;
 				retVal[i].m_strName = strName;
 				retVal[i].m_strDocumentation = strDoc;
 
@@ -304,9 +305,9 @@ namespace J.Net
 
 			}
 
-			// The cast yields the same wrapper as com_obj, so this decrements the reference count
-			// of the caller's object.
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(dispatch);
+			// The type info was obtained here; the dispatch cast is the caller's own object, which
+			// stays referenced.
+			System.Runtime.InteropServices.Marshal.ReleaseComObject(pTypeInfo);
 
 			return retVal;
 		}

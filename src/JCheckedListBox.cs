@@ -46,19 +46,24 @@ namespace J.Net
             rb.Name = name;
             childStyle(av);
 
-            // Later checks override earlier ones, so when both multiextended and multisimple are
-            // given, MultiSimple wins.
+            // A CheckedListBox refuses the multi selection modes, so with those options it keeps
+            // One; several items can still be checked.
             rb.SelectionMode = SelectionMode.One;
-            if (Util.sacontains(av, "multiple")
-                || Util.sacontains(av, "extendedsel")
-                || Util.sacontains(av, "multiextended"))
+            try
             {
-                rb.SelectionMode = SelectionMode.MultiExtended;
+                if (Util.sacontains(av, "multiple")
+                    || Util.sacontains(av, "extendedsel")
+                    || Util.sacontains(av, "multiextended"))
+                {
+                    rb.SelectionMode = SelectionMode.MultiExtended;
+                }
+                if (Util.sacontains(av, "multisimple") || Util.sacontains(av, "multiplesel"))
+                {
+                    rb.SelectionMode = SelectionMode.MultiSimple;
+                }
             }
-            if (Util.sacontains(av, "multisimple") || Util.sacontains(av, "multiplesel"))
-            {
-                rb.SelectionMode = SelectionMode.MultiSimple;
-            }
+            catch (ArgumentException)
+            {}
 
             if (Util.sacontains(av, "multicolumn"))
             {
@@ -290,9 +295,8 @@ namespace J.Net
             else if (p == "select")
             {
                 int j = Util.c_strtoi(v);
-                // -1 clears the selection; other negative values are not caught here and reach
-                // SelectedIndex as given.
-                if (j == -1 || j < lb.Items.Count)
+                // -1 clears the selection; other negative values are out of range.
+                if (j == -1 || (j >= 0 && j < lb.Items.Count))
                 {
                     lb.SelectedIndex = Util.c_strtoi(v);
                 }

@@ -174,7 +174,7 @@ namespace J.Net
                 int j = Util.c_strtoi(v);
                 // -1 clears the selection; the upper bound is checked against the current item
                 // count.
-                if (j == -1 || j < cb.Items.Count) {
+                if (j == -1 || (j >= 0 && j < cb.Items.Count)) {
                     cb.SelectedIndex = Util.c_strtoi(v);
                 }
                 else {

@@ -351,7 +351,7 @@ namespace J.Net
             if (pp == "rowsremove") {
                 if (av.Length >= 1) {
                     r = Util.c_strtoi(av[0]);
-                    if (r >= 0 && r < dgv.RowCount) {
+                    if (r >= 0 && r < dgv.RowCount && r != dgv.NewRowIndex) {
                         dgv.Rows.RemoveAt(r);
                     }
                     else {

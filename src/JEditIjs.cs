@@ -59,9 +59,8 @@ namespace J.Net {
                 }
             // child styles
             childStyle (t);
-            // setreadonly also picks the background colour from row 8 of smcolor. The colour block
-            // below sets BackColor from row 0 afterwards, so a readonly console ends up with the
-            // row 0 background.
+            // setreadonly also picks the background colour from row 8 of smcolor, which the colour
+            // block below keeps for a readonly console.
             if (Util.sacontains (t, "readonly"))
                 setreadonly (true);
 
@@ -90,8 +89,9 @@ namespace J.Net {
 
                 pform.editijx = this;
 
-                i = 0;  // ijxbgcolor
-                // Row 0 of smcolor holds the background colour and row 1 the foreground colour.
+                i = w.ReadOnly ? 8 : 0;  // ijxbgcolor or ijxrocolor
+                // Row 0 of smcolor holds the background colour (row 8 when readonly) and row 1 the
+                // foreground colour.
                 // Columns 0 to 2 are red, green and blue.
                 w.BackColor = Color.FromArgb(RenvoRioApp.theApp.theWd.smcolor[i,0],RenvoRioApp.theApp.theWd.smcolor[i,1],RenvoRioApp.theApp.theWd.smcolor[i,2]);
 
@@ -359,7 +359,7 @@ namespace J.Net {
                 if (t.Length > 1) end = Util.c_strtoi(t[1]);
                 
                 // The optional third argument is read as a scroll flag, defaulting to 1.
-                // ScrollToCaret is called only when that flag is given as "0".
+                // ScrollToCaret is called unless that flag is given as "0".
                 if (t.Length > 2) scroll = Util.remquotes(t[2]) != "0";
                 
                 if (beg > end) {
@@ -373,7 +373,7 @@ namespace J.Net {
                 try {
                     w.SelectionStart = beg;
                     w.SelectionLength = end - beg;
-                    if (!scroll) w.ScrollToCaret();
+                    if (scroll) w.ScrollToCaret();
                     }
                 catch (Exception) {
                     RenvoRioApp.theApp.theWd.error ("set select argument exception: " + id + " " + p);
@@ -788,7 +788,7 @@ namespace J.Net {
                         w.Text = Util.groupsepstr (Util.remquotes(w.Text)).Replace("_", "-");
                         }
                     else {
-                        w.Text = Util.remquotes(w.Text).Replace("_", "-");
+                        w.Text = Util.remchars(Util.remquotes(w.Text), ",").Replace("_", "-");
                         }
                 }
                 }
@@ -816,7 +816,7 @@ namespace J.Net {
                 try {
                     w.SelectionStart = beg;
                     w.SelectionLength = end - beg;
-                    if (!scroll) w.ScrollToCaret();
+                    if (scroll) w.ScrollToCaret();
                     }
                 catch (Exception) {
                     RenvoRioApp.theApp.theWd.error ("set select argument exception: " + id + " " + p);

@@ -298,7 +298,7 @@ if (p == "useseparator")
         if(GroupSep && !InFocus)
             tb.Text = Util.groupsepstr(Util.remquotes(tb.Text)).Replace("_", "-");
         else
-            tb.Text = Util.remquotes(tb.Text).Replace("_", "-");
+            tb.Text = Util.remchars(Util.remquotes(tb.Text), ",").Replace("_", "-");
     }
 return;} else
 if (p == "precision")
@@ -330,7 +330,7 @@ if (p == "select")
     {
         tb.SelectionStart=i;
         tb.SelectionLength=j-i;
-        if(!scroll)
+        if(scroll)
             tb.ScrollToCaret();
     }
     catch (Exception)

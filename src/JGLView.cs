@@ -57,12 +57,12 @@ namespace J.Net {
 			} else {
 				this.glx_gl = new GlxOpenGL();
 			}
-			// init must run before the backends are handed to the child, since it creates the
-			// context the child's onInitialize uses.
-			init (version);
+			// The backends are handed to the child before init, whose context the child's
+			// onInitialize uses through them.
 			pchild.egl_gl = this.egl_gl;
 			pchild.wgl_gl = this.wgl_gl;
 			pchild.glx_gl = this.glx_gl;
+			init (version);
 
 			SetStyle(ControlStyles.SupportsTransparentBackColor, true);
 			BackColor  = Color.Transparent;

@@ -71,8 +71,10 @@ namespace J.Net {
 					Bitmap im = new Bitmap(iconFile);
 					// Copying into a new Bitmap detaches the image from the file, which a Bitmap
 					// built from a path keeps locked.
+					Image old = o.BackgroundImage;
 					o.BackgroundImage = new Bitmap(im);  // load so the file can be deleted
 					im.Dispose();  // release the file's resource
+					if (old != null) old.Dispose();
 				} catch (Exception ) {
 					RenvoRioApp.theApp.theWd.error ("set: icon interface error " + v);
 				}

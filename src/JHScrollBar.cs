@@ -102,8 +102,7 @@ namespace J.Net {
 			} else if (key == "min") {
 				o.Minimum  = Math.Min(o.Maximum, Util.c_strtoi(operand[0]));
 			} else if (key == "pos") {
-				// pos parses the whole text rather than the first operand.
-				o.Value  = Math.Min(o.Maximum, Math.Max(o.Minimum, Util.c_strtoi(v)));
+				o.Value  = Math.Min(o.Maximum, Math.Max(o.Minimum, Util.c_strtoi(operand[0])));
 			} else if (key == "value") {
 				if (operand.Length == 1) {
 					o.Value  = Math.Min(o.Maximum, Math.Max(o.Minimum, Util.c_strtoi(operand[0])));

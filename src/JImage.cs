@@ -59,14 +59,19 @@ namespace J.Net {
 		public override void set (string p, string v) {
 			PictureBox o = (PictureBox)widget;
 			if (p == "image") {
-				imageFile = Util.remquotes(v).Trim();
+				string fn = Util.remquotes(v).Trim();
 				try {
-					Bitmap im = new Bitmap(imageFile);
+					Bitmap im = new Bitmap(fn);
 					// Copying the bitmap releases the file lock held by a Bitmap loaded from a
 					// path.
+					Image old = o.Image;
 					o.Image = new Bitmap(im);  // load so the file can be deleted
 					im.Dispose();  // release the file's resource
-				} catch (Exception ) {}
+					if (old != null) old.Dispose();
+					imageFile = fn;
+				} catch (Exception ) {
+					RenvoRioApp.theApp.theWd.error("set: image interface error " + v);
+				}
 			} else {  // Must be at end
 				base.set (p, v);
 			}

@@ -121,9 +121,9 @@ namespace J.Net {
             } else if (mp == "value") { // two ways: p v1 or p v1 v2 v3 v4
                 if (parms.Length == 1) {
                     widget.Value = Math.Min(widget.Maximum, Math.Max(widget.Minimum, Util.c_strtoi(parms[0])));
-                } else if (parms.Length == 5) {
-                    // Five words are min, value, max, page size and one more; min is set first
-                    // against the old max, then max against the new min.
+                } else if (parms.Length == 4) {
+                    // Four words are min, value, max and page size; min is set first against the
+                    // old max, then max against the new min.
                     widget.Minimum = Math.Min(widget.Maximum, Util.c_strtoi(parms[0]));
                     widget.Maximum = Math.Max(widget.Minimum, Util.c_strtoi(parms[2]));
                     // Value is clamped only after both limits are set, so it lands inside the new
@@ -131,7 +131,7 @@ namespace J.Net {
                     widget.Value = Math.Min(widget.Maximum, Math.Max(widget.Minimum, Util.c_strtoi(parms[1])));
                     // Page size is raised to at least the minimum.
                     widget.LargeChange = Math.Max(widget.Minimum, Util.c_strtoi(parms[3]));
-                } else RenvoRioApp.theApp.theWd.error("value needs 1 or 5 numbers");
+                } else RenvoRioApp.theApp.theWd.error("value needs 1 or 4 numbers");
             } else base.set(p,v);
         }
 

@@ -81,7 +81,7 @@ namespace J.Net {
             // Max is never set below min and min never above max.
             if (mp == "max") widget.Maximum = Math.Max(widget.Minimum, Util.c_strtoi(parms[0]));
             else if (mp == "min") widget.Minimum = Math.Min(widget.Maximum, Util.c_strtoi(parms[0]));
-            else if (mp == "pos") widget.Value = Math.Min(widget.Maximum, Math.Max(widget.Minimum, Util.c_strtoi(v)));
+            else if (mp == "pos") widget.Value = Math.Min(widget.Maximum, Math.Max(widget.Minimum, Util.c_strtoi(parms[0])));
             else if (mp == "value") { // value can have 1 or 4 words                
                 if (parms.Length == 1) {
                     widget.Value = Math.Min(widget.Maximum, Math.Max(widget.Minimum, Util.c_strtoi(parms[0])));

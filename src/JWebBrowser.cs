@@ -47,23 +47,26 @@ namespace J.Net
             {
                 try
                 {  // html error for big (~5K) html, but ok for smaller
-                    // Script errors are suppressed and HTML load failures are ignored, so a bad
-                    // page fails quietly.
+                    // Script errors are suppressed; an HTML load failure is reported.
                     e.DocumentText=Util.remquotes(v);
                 }
                 catch (Exception)
-                {}
+                {
+                    RenvoRioApp.theApp.theWd.error("set html error: "+id);
+                }
             }
             else if (p=="url")
             {
                 try
                 {
-                    // A malformed URL makes the Uri constructor throw, and the request is then
-                    // ignored.
+                    // A malformed URL makes the Uri constructor throw, and the error is reported.
                     e.Navigate(new Uri(Util.remquotes(v)));
+                    curl=Util.remquotes(v);
                 }
                 catch (Exception)
-                {}
+                {
+                    RenvoRioApp.theApp.theWd.error("set url error: "+id+" "+v);
+                }
             }
             else base.set(p,v);
         }
@@ -71,7 +74,7 @@ namespace J.Net
         public override byte[] state() {
             using (MemoryStream m = new MemoryStream()) {
             using (StreamWriter sw = new StreamWriter(m)) {
-                // curl is never assigned, so the reported URL is always empty.
+                // curl is the URL last navigated to with set url.
                 sw.Write(Util.spair(id+"_curl",curl));
                 sw.Close();
                 return m.ToArray();

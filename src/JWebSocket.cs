@@ -25,7 +25,8 @@ namespace J.Net
             if (!disposed)
             {
                 disposed = true;
-                foreach (KeyValuePair<int, WebSocket> p in cln_sockets)
+                // a copy: Close raises OnClose, which removes the socket from the table
+                foreach (KeyValuePair<int, WebSocket> p in cln_sockets.ToList())
                 {
                     try
                     {
@@ -98,8 +99,7 @@ namespace J.Net
             // Socket numbers come from one static counter shared by client and server sockets, so
             // a number names at most one socket. It starts at 1 and is bumped before use, so the
             // first number handed out is 2; 0 and 1 are kept for the broadcast forms of send.
-            Interlocked.Increment(ref nextno);
-            sk = nextno;
+            sk = Interlocked.Increment(ref nextno);
             // The socket is registered and its handlers attached before ConnectAsync, so open or
             // error events raised during the connect find it in the table.
             cln_sockets.Add(sk, cln);

@@ -120,7 +120,7 @@ namespace J.Net
 
         public void addLayout(Layout b)
         {
-            if (type!='g') bin.Controls.Add(b.bin);
+            if (type!='g') (type == 'u' || type == 'l' ? bin.Controls[0] : bin).Controls.Add(b.bin);
         }
 
         public void addSpacing(int n) { }
@@ -131,14 +131,14 @@ namespace J.Net
                 // A stretch is an invisible empty control; the n argument is not used.
                 Control c=new Control();
                 c.Visible = false;
-                bin.Controls.Add(c);
+                (type == 'u' || type == 'l' ? bin.Controls[0] : bin).Controls.Add(c);
             }
         }
 
         public void removeWidget(Control b)
         {
             // bin is null for a grid, so this throws if called on one.
-            bin.Controls.Remove(b);
+            (type == 'u' || type == 'l' ? bin.Controls[0] : bin).Controls.Remove(b);
         }
 
         public void setSpacing(int n) {

@@ -202,6 +202,7 @@ namespace J.Net
                     "/regserver".Equals (args [1], StringComparison.OrdinalIgnoreCase)) {
                     regcomserver(true);
                     Application.Exit();
+                    return;
                 }
             }
 
@@ -210,6 +211,7 @@ namespace J.Net
                     "/unregserver".Equals (args [1], StringComparison.OrdinalIgnoreCase)) {
                     regcomserver(false); //unreg
                     Application.Exit();
+                    return;
                 }
             }
 
@@ -316,6 +318,8 @@ namespace J.Net
                  s = System.Text.Encoding.UTF8.GetString (JInterface.ByteFromPtr(prompt));
 
             if (theApp._ijx != null) {
+                if (theApp._ijx.InvokeRequired)
+                    return (nint)theApp._ijx.Invoke(new Func<nint>(() => JInput(jt, prompt)));
                 if (s != null)
                     theApp._ijx.append_smoutput (s.Replace("\n",Environment.NewLine));
                 theApp._ijx.waiting = true;
@@ -327,6 +331,8 @@ namespace J.Net
                    Thread.Sleep (1);
                 }
             } else if (theApp.tedit != null) {
+                if (theApp.tedit.InvokeRequired)
+                    return (nint)theApp.tedit.Invoke(new Func<nint>(() => JInput(jt, prompt)));
                 if (s != null)
                    theApp.tedit.append_smoutput (s.Replace("\n",Environment.NewLine));
                 theApp.tedit.waiting = true;
@@ -336,17 +342,21 @@ namespace J.Net
                 }
             }
 
-            // The buffer is allocated once and reused for every line, so the engine must use the
-            // returned text before asking for input again.
+            // The buffer is reused for every line, so the engine must use the returned text before
+            // asking for input again.
             if (IntPtr.Zero == _ptrInput) {
                 _byteInput = new byte[_maxInput];
                 // One extra byte leaves room for the terminating zero even at the maximum length.
                 _ptrInput = Marshal.AllocHGlobal (_maxInput + 1);
             }
 
-            // Input that encodes to more than 30000 UTF-8 bytes makes GetBytes throw
-            // ArgumentException, because the destination array is too small.
-            int len = Encoding.UTF8.GetBytes (theApp.jInterface._input, 0, theApp.jInterface._input.Length, _byteInput, 0);
+            // Input that encodes to more than the buffer holds gets a buffer of its size.
+            int len = Encoding.UTF8.GetByteCount (theApp.jInterface._input);
+            if (len > _byteInput.Length) {
+                _byteInput = new byte[len];
+                _ptrInput = Marshal.ReAllocHGlobal (_ptrInput, (IntPtr)(len + 1));
+            }
+            len = Encoding.UTF8.GetBytes (theApp.jInterface._input, 0, theApp.jInterface._input.Length, _byteInput, 0);
             Marshal.Copy (_byteInput, 0, _ptrInput, len);
             // The engine reads a zero-terminated string, so the terminator goes right after the
             // copied bytes.

@@ -447,28 +447,28 @@ class JOpengl : Child
   }
   if(0!=caret.Width&&0!=caret.Height)
   {
-   g.FillRectangle(new SolidBrush(Color.Black),caret);
+   g.FillRectangle(Brushes.Black,caret);
   }
   switch(capture)
   {
    case 2: //line
-    g.DrawLine(new Pen(Color.Black),capxy0.X,capxy0.Y,capxy1.X,capxy1.Y);
+    g.DrawLine(Pens.Black,capxy0.X,capxy0.Y,capxy1.X,capxy1.Y);
     break;
    case 3: //box
-    g.DrawRectangle(new Pen(Color.Black),
+    g.DrawRectangle(Pens.Black,
      Math.Min(capxy0.X,capxy1.X),Math.Min(capxy0.Y,capxy1.Y),
      Math.Abs(capxy1.X-capxy0.X),Math.Abs(capxy1.Y-capxy0.Y));
     break;
    case 4: //oval
-    g.DrawEllipse(new Pen(Color.Black),
+    g.DrawEllipse(Pens.Black,
      Math.Min(capxy0.X,capxy1.X),Math.Min(capxy0.Y,capxy1.Y),
      Math.Abs(capxy1.X-capxy0.X),Math.Abs(capxy1.Y-capxy0.Y));
     break;
    case 5: //hline
-    g.DrawLine(new Pen(Color.Black),0,capxy1.Y,w.Width,capxy1.Y);
+    g.DrawLine(Pens.Black,0,capxy1.Y,w.Width,capxy1.Y);
     break;
    case 6: //vline
-    g.DrawLine(new Pen(Color.Black),capxy1.X,0,capxy1.X,w.Height);
+    g.DrawLine(Pens.Black,capxy1.X,0,capxy1.X,w.Height);
     break;
    case 7://rect
     // Mode 7 moves each rectangle in caprect by the drag offset; mode 8 below keeps the corner and
@@ -477,7 +477,7 @@ class JOpengl : Child
     dify=capxy1.Y-capxy0.Y;
     foreach(Rectangle r in caprect)
     {
-     g.DrawRectangle(new Pen(Color.Black),difx+ r.X,dify + r.Y,r.Width,r.Height);
+     g.DrawRectangle(Pens.Black,difx+ r.X,dify + r.Y,r.Width,r.Height);
     }
     break;
    case 8://rectsize
@@ -485,12 +485,12 @@ class JOpengl : Child
     dify=capxy1.Y-capxy0.Y;
     foreach(Rectangle r in caprect)
     {
-     g.DrawRectangle(new Pen(Color.Black),r.X,r.Y,difx+ r.Width,dify+r.Height);
+     g.DrawRectangle(Pens.Black,r.X,r.Y,difx+ r.Width,dify+r.Height);
     }
     break;
    case 10: //crosshair
-    g.DrawLine(new Pen(Color.Black),0,capxy1.Y,w.Width,capxy1.Y);
-    g.DrawLine(new Pen(Color.Black),capxy1.X,0,capxy1.X,w.Height);
+    g.DrawLine(Pens.Black,0,capxy1.Y,w.Width,capxy1.Y);
+    g.DrawLine(Pens.Black,capxy1.X,0,capxy1.X,w.Height);
     break;
   }
  }
@@ -657,7 +657,7 @@ class JProgressBar : Child
   else if(socket=="min")
    w.Minimum=Math.Min(w.Maximum,Util.c_strtoi(val[0]));
   else if(socket=="pos" || socket=="value")
-   w.Value=Math.Min(w.Maximum,Math.Max(w.Minimum,Util.c_strtoi(v)));
+   w.Value=Math.Min(w.Maximum,Math.Max(w.Minimum,Util.c_strtoi(val[0])));
   else base.set(p,v);
  }
 
@@ -807,7 +807,9 @@ class JRadioButton: Child
     {
      im=new Bitmap(bm);
     }
+    Image old=w.BackgroundImage;
     w.BackgroundImage=im;
+    if(old!=null)old.Dispose();
    }
    catch (Exception)
    {
@@ -817,7 +819,7 @@ class JRadioButton: Child
   }
   else if(p=="value")
   {
-   // A value other than "0" clears the same group, then checks this button.
+   // A value other than "0" clears the same group, then checks this button; "0" unchecks it.
    bool b=v!="0";
    if(b && !w.Checked)
    {
@@ -829,6 +831,7 @@ class JRadioButton: Child
     w.Checked=true;
     return;
    }
+   if(!b)w.Checked=false;
   }
   else base.set(p,v);
  }

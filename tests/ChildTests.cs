@@ -108,7 +108,7 @@ namespace J.Net.Tests
 		{
 			Make("cw", "cc w webview");
 			Assert.Equal("", a.W("set w baseurl \"http://127.0.0.1/\";set w html \"<b>hi</b>\";set w url \"about:blank\""));
-			Assert.Contains("w_curl", a.W("qd"));
+			Assert.Contains("w_curl about:blank", a.W("qd"));
 			Close("cw");
 		}
 
@@ -162,6 +162,7 @@ namespace J.Net.Tests
 			Assert.Equal("1\n", a.W("get b select"));
 			Assert.Equal("one\ntwo 2\nthree\n\n", a.W("get b allitems"));
 			Assert.Contains("index out of range", a.W("set b select 5"));
+			Assert.Contains("index out of range", a.W("set b select _2"));
 			Assert.Equal("0\n1\n", a.W("get b edit") + a.W("get e edit"));
 			ComboBox e = (ComboBox)a.Child("cc", "e").widget;
 			Assert.Equal("cc_e_button \n", a.Event(() => App.Raise(a.Child("cc", "e"), "OnKeyDown", e, new KeyEventArgs(Keys.Enter))));
@@ -181,6 +182,7 @@ namespace J.Net.Tests
 			a.W("set g rowsadd 7 2.5 2024-01-31;set g rowsadd 8 3.5 2024-02-01;set g value 1 0 9");
 			Assert.Equal("7\n2.5\n2024-01-31\n9\n", a.W("get g value 0 0") + a.W("get g value 0 1") + a.W("get g value 0 2") + a.W("get g value 1 0"));
 			Assert.Contains("require 3 argument", a.W("set g rowsadd 1 2"));
+			Assert.Contains("index out of range", a.W("set g rowsremove 2"));    // the new-entry row
 			Assert.Contains("index out of range", a.W("get g value 9 0"));
 			Assert.Contains("argument error", a.W("set g columnalignment 0 sideways"));
 			a.W("set g editmode editprogrammatically;set g readonly 1");
@@ -209,9 +211,9 @@ namespace J.Net.Tests
 			Assert.Equal("cl_l_select \n", a.Event(() => App.Raise(a.Child("cl", "l").widget, "OnClick", EventArgs.Empty)));
 			CheckedListBox m = (CheckedListBox)a.Child("cl", "m").widget;
 			Assert.True(a.Ui(() => m.MultiColumn && m.Sorted));
-			// a CheckedListBox refuses multiple selection: the multi modes answer an error
-			Assert.Contains("Multi selection not supported", a.W("cc s checkedlistbox multisimple"));
-			Assert.Null(a.Child("cl", "s"));
+			// the multi options make the box; several items are checked
+			Assert.Equal("", a.W("cc s checkedlistbox multisimple;set s items a b c;set s checked 0;set s checked 2"));
+			Assert.Equal("0 2 \n", a.W("get s checkedindex"));
 			Close("cl");
 		}
 
@@ -220,9 +222,9 @@ namespace J.Net.Tests
 		{
 			Make("ct", "cc t trackbar 0 5 10 2");
 			Assert.Equal("5\n10\n2\n", a.W("get t value") + a.W("get t max") + a.W("get t pagesize"));
-			a.W("set t value 1 3 8 2 0");
-			Assert.Equal("3\n8\n", a.W("get t value") + a.W("get t max"));
-			Assert.Contains("value needs 1 or 5 numbers", a.W("set t value 1 2"));
+			a.W("set t value 1 3 8 4");
+			Assert.Equal("3\n8\n4\n", a.W("get t value") + a.W("get t max") + a.W("get t pagesize"));
+			Assert.Contains("value needs 1 or 4 numbers", a.W("set t value 1 2"));
 			Assert.Equal("ct_t_button \n", a.Event(() => App.Raise(a.Child("ct", "t").widget, "OnScroll", EventArgs.Empty)));
 			Close("ct");
 		}

@@ -76,6 +76,10 @@ namespace J.Net.Tests
 			a.W("setp scalefont 150");
 			Assert.Equal(size * 1.5f, a.Ui(() => x.widget.Font.Size), 1);
 			a.W("pclose");
+			// a u layout takes a stretch, and the child after it is still on the form
+			a.W("pc fu;bin us;cc u editint;bin z;pshow");
+			Assert.Same(a.Form("fu"), a.Ui(() => a.Child("fu", "u").widget.FindForm()));
+			a.W("pclose");
 		}
 
 		[Fact]

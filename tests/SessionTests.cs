@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -70,8 +71,31 @@ namespace J.Net.Tests
 			a.app.tedit.BeginInvoke(new MethodInvoker(() => a.app.jInterface.callJ("echo 1!:1 ]1")));
 			a.Until(() => a.app._ijx.waiting);
 			Type("typed answer");
-			a.Until(() => !a.app._ijx.waiting && a.Session.EndsWith("typed answer\n"));
+			// the line as typed, then as echoed
+			a.Until(() => !a.app._ijx.waiting && a.Session.EndsWith("typed answer\ntyped answer\n"));
 			Assert.DoesNotContain("not understood", a.Session.Substring(before.Length));
+
+			// a line longer than the 30000-byte input buffer comes through whole (set as Enter
+			// sets it: typing 40000 characters into the box takes minutes under Mono)
+			a.app.tedit.BeginInvoke(new MethodInvoker(() => a.app.jInterface.callJ("echo $ 1!:1 ]1")));
+			a.Until(() => a.app._ijx.waiting);
+			a.Ui(() => { a.app.jInterface._input = new string('a', 40000); a.app._ijx.waiting = false; });
+			a.Until(() => a.Session.EndsWith("40000\n"));
+
+			// a request from the engine's worker thread (a profile script) is served on the UI thread
+			Exception err = null;
+			var t = new Thread(() => { try { a.app.jInterface.callJ("echo 1!:1 ]1"); } catch (Exception e) { err = e; } });
+			Control.CheckForIllegalCrossThreadCalls = true;
+			try {
+				t.Start();
+				a.Until(() => a.app._ijx.waiting);
+				Type("worker answer");
+				Assert.True(t.Join(10000));
+			} finally {
+				Control.CheckForIllegalCrossThreadCalls = false;
+			}
+			Assert.Null(err);
+			Assert.EndsWith("worker answer\nworker answer\n", a.Session);
 		}
 
 		[Fact]

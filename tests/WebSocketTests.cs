@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace J.Net.Tests
@@ -53,6 +55,15 @@ echo 'cln ', (>0{y), ' ', ("":>1{y), ' ', (>2{y), ' [', (wd 'ws qws 1'), ']'
 				Assert.Equal("bytes down\n", a.W("ws qws 1"));
 				Assert.Equal("bytes up\n", a.W("ws qws 0"));
 
+				// a broadcast reaches each client of the path once
+				string c2 = a.W("ws connect ws://127.0.0.1:" + port + "/echo").Trim();
+				See("cln open " + c2 + "  []");
+				a.W("ws send 0 \"to all\"");
+				See("cln message " + c + "  [to all]");
+				See("cln message " + c2 + "  [to all]");
+				Thread.Sleep(300);
+				Assert.Equal(2, Regex.Matches(a.Session, @"cln message \d+  \[to all\]").Count);
+
 				a.W("ws close " + c);
 				See("cln close " + c + "  [1005 ]");
 				See("svr close " + s + " /echo [1005 ]");
@@ -64,6 +75,21 @@ echo 'cln ', (>0{y), ' ', ("":>1{y), ' ', (>2{y), ' [', (wd 'ws qws 1'), ']'
 			// the server is gone: a new client's connect fails with a close event
 			string d = a.W("ws connect ws://127.0.0.1:" + port + "/echo").Trim();
 			See("cln close " + d + "  [1006 ");
+		}
+
+		[Fact]
+		public void DisposeClosesClientsAndStopsServer()
+		{
+			Assert.Equal("", a.Script(Handlers + "wd 'ws listen 47613'\nwd 'ws addurl /echo'\n"));
+			string c = a.W("ws connect ws://127.0.0.1:47613/echo").Trim();
+			See("cln open " + c + "  []");
+			FieldInfo ws = typeof(Wd).GetField("ws", BindingFlags.Instance | BindingFlags.NonPublic);
+			a.Ui(() => { ((JWebSocket)ws.GetValue(a.wd)).Dispose(); ws.SetValue(a.wd, null); });
+			See("cln close " + c + "  [1005 ]");
+			// the server has stopped: its port is free
+			var l = new TcpListener(IPAddress.Loopback, 47613);
+			l.Start();
+			l.Stop();
 		}
 
 		[Fact]
