@@ -17,6 +17,9 @@ namespace J.Net
         bool razed;
         int rmax,cmax;
 
+        // the panel that holds the items: the inner panel of a 'u' or 'l' layout, else bin
+        public Control box { get { return type == 'u' || type == 'l' ? bin.Controls[0] : bin; } }
+
         public virtual void Dispose()
         {
             if (!disposed)
@@ -120,7 +123,7 @@ namespace J.Net
 
         public void addLayout(Layout b)
         {
-            if (type!='g') (type == 'u' || type == 'l' ? bin.Controls[0] : bin).Controls.Add(b.bin);
+            if (type!='g') box.Controls.Add(b.bin);
         }
 
         public void addSpacing(int n) { }
@@ -131,14 +134,14 @@ namespace J.Net
                 // A stretch is an invisible empty control; the n argument is not used.
                 Control c=new Control();
                 c.Visible = false;
-                (type == 'u' || type == 'l' ? bin.Controls[0] : bin).Controls.Add(c);
+                box.Controls.Add(c);
             }
         }
 
         public void removeWidget(Control b)
         {
             // bin is null for a grid, so this throws if called on one.
-            (type == 'u' || type == 'l' ? bin.Controls[0] : bin).Controls.Remove(b);
+            box.Controls.Remove(b);
         }
 
         public void setSpacing(int n) {

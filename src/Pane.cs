@@ -166,7 +166,7 @@ namespace J.Net
 
 		private Size place(Layout l, int x0, int y0)
 		{
-			Control box = (l.type == 'u' || l.type == 'l') ? l.bin.Controls[0] : l.bin;
+			Control box = l.box;
 			int x = x0, y = y0, w = 0, h = 0;
 			foreach (Control item in new List<Control>(box.Controls.Cast<Control>())) {
 				Size z;
